@@ -188,10 +188,10 @@ namespace QuaraTix.Tests
             Assert.Equal(a.Client.LocalEndPoint.ToString(), p.DevEndpoint);
             Assert.Equal("Inactive", p.DevActivity);
             a.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
-            WaitFor(() => p.DevActivity == "Active");
-            Assert.Equal(1, activity);
+            WaitFor(() => activity == 1);
+            Assert.Equal("Active", p.DevActivity);
             a.Close();
-            WaitFor(() => p.DevSideState == SideState.Listening);
+            WaitFor(() => states.Count == 2);
             Assert.Equal("", p.DevEndpoint);
             Assert.Equal("Inactive", p.DevActivity);
             lock (states)
