@@ -60,7 +60,7 @@ namespace QuaraTix
                 prgSide.otherSide = devSide;
             }
             catch (Exception ex) {
-                
+                throw;
             }
         }
 

@@ -101,8 +101,8 @@ namespace QuaraTix
                 NetworkInterface[] netInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 // Connecting UDP sends no packet; it only binds the socket to the local address
                 // routed toward that destination, and all ports then listen on that one address.
-                UdpClient udpc = new UdpClient("8.8.8.8", 1);
-                listenIntf = ((IPEndPoint)(udpc.Client.LocalEndPoint)).Address;
+                using (UdpClient udpc = new UdpClient("8.8.8.8", 1))
+                    listenIntf = ((IPEndPoint)(udpc.Client.LocalEndPoint)).Address;
             }
 
             Pipes = new SyncList<Pipe>();
