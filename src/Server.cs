@@ -1,15 +1,11 @@
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Threading;
 using System.Xml;
-using System.Net.NetworkInformation;
-using System.Diagnostics.Eventing.Reader;
-using System.Security.AccessControl;
 
 namespace QuaraTix
 {
@@ -98,7 +94,6 @@ namespace QuaraTix
             if(nodeList.Count>0) listenIntf = IPAddress.Parse((nodeList[0] as XmlElement).Attributes["addr"].Value);
             else
             {
-                NetworkInterface[] netInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 // Connecting UDP sends no packet; it only binds the socket to the local address
                 // routed toward that destination, and all ports then listen on that one address.
                 using (UdpClient udpc = new UdpClient("8.8.8.8", 1))
