@@ -50,17 +50,12 @@ namespace QuaraTix
         public Pipe(SyncList<Pipe> Owner, string Name, IPEndPoint DeviceAddress, IPEndPoint ProgramAddress) {
             owner = Owner;
             name = Name;
-            try {           
-                devSide = new Side(this, SideKind.Adapter, DeviceAddress, NWMain.Server.adsKickTimeout);
-                prgSide = new Side(this, SideKind.Program, ProgramAddress, NWMain.Server.prgKickTimeout);
-                // Each side needs its peer linked before Start, hence both links are set right
-                // after construction.
-                devSide.otherSide = prgSide;
-                prgSide.otherSide = devSide;
-            }
-            catch (Exception ex) {
-                throw;
-            }
+            devSide = new Side(this, SideKind.Adapter, DeviceAddress, NWMain.Server.adsKickTimeout);
+            prgSide = new Side(this, SideKind.Program, ProgramAddress, NWMain.Server.prgKickTimeout);
+            // Each side needs its peer linked before Start, hence both links are set right
+            // after construction.
+            devSide.otherSide = prgSide;
+            prgSide.otherSide = devSide;
         }
 
         /// <summary>
@@ -77,10 +72,7 @@ namespace QuaraTix
                     try
                     {
                         destSide.connSocket.Send(buffer, nBytes, SocketFlags.None);
-                    } catch(Exception ex)
-                    {
-
-                    }
+                    } catch (Exception) { }
             }
             else if (destSide == prgSide && destSide.connSocket != null && destSide.connSocket.Connected)
             {
