@@ -29,8 +29,8 @@ namespace QuaraTix
         /// Stay zero unless the config has KickAdsSide or KickPrgSide; timeoutSec="30" gives
         /// 00:00:30.
         /// </summary>
-        internal readonly TimeSpan adsKickTimeout = new TimeSpan(0);
-        internal readonly TimeSpan prgKickTimeout = new TimeSpan(0);
+        internal readonly TimeSpan adsKickTimeout = TimeSpan.Zero;
+        internal readonly TimeSpan prgKickTimeout = TimeSpan.Zero;
         public readonly IPAddress listenIntf = IPAddress.None;
 
         #region timers methods
@@ -60,7 +60,7 @@ namespace QuaraTix
                             p.devSide.Start();
                         }
                 }
-                catch (Exception ex) { };
+                catch (Exception) { }
                 try
                 {
                     if (p.prgSide.State == SideState.Error)
@@ -68,7 +68,7 @@ namespace QuaraTix
                         {
                             p.prgSide.Start();
                         }
-                } catch (Exception ex){}
+                } catch (Exception) { }
             }
         }
         #endregion
@@ -85,27 +85,26 @@ namespace QuaraTix
 
             XmlNodeList nodeList = xmlConfig.GetElementsByTagName("KickAdsSide");
             if (nodeList.Count > 0)
-                adsKickTimeout = new TimeSpan(0, 0, Convert.ToInt32((nodeList[0] as XmlElement).Attributes["timeoutSec"].Value));
+                adsKickTimeout = new TimeSpan(0, 0, Convert.ToInt32(nodeList[0].Attributes["timeoutSec"].Value));
             nodeList = xmlConfig.GetElementsByTagName("KickPrgSide");
             if (nodeList.Count > 0)
-                prgKickTimeout = new TimeSpan(0, 0, Convert.ToInt32((nodeList[0] as XmlElement).Attributes["timeoutSec"].Value));
+                prgKickTimeout = new TimeSpan(0, 0, Convert.ToInt32(nodeList[0].Attributes["timeoutSec"].Value));
 
             nodeList = xmlConfig.GetElementsByTagName("Interface");
-            if(nodeList.Count>0) listenIntf = IPAddress.Parse((nodeList[0] as XmlElement).Attributes["addr"].Value);
+            if(nodeList.Count>0) listenIntf = IPAddress.Parse(nodeList[0].Attributes["addr"].Value);
             else
             {
                 // Connecting UDP sends no packet; it only binds the socket to the local address
                 // routed toward that destination, and all ports then listen on that one address.
                 using (UdpClient udpc = new UdpClient("8.8.8.8", 1))
-                    listenIntf = ((IPEndPoint)(udpc.Client.LocalEndPoint)).Address;
+                    listenIntf = ((IPEndPoint)udpc.Client.LocalEndPoint).Address;
             }
 
             Pipes = new SyncList<Pipe>();
             // Two sides sharing a port make SideDictionary.Add throw; a port above 65535 fails
             // Convert.ToUInt16.
-            foreach (var o in xmlConfig.GetElementsByTagName("Pipe"))
+            foreach (XmlElement el in xmlConfig.GetElementsByTagName("Pipe"))
             {
-                XmlElement el = (XmlElement)o;
                 Pipe p = new Pipe(Pipes, el.Attributes["name"].Value,
                     new IPEndPoint(listenIntf, Convert.ToUInt16(el.Attributes["adsPort"].Value)),
                     new IPEndPoint(listenIntf, Convert.ToUInt16(el.Attributes["prgPort"].Value))
@@ -114,8 +113,8 @@ namespace QuaraTix
                 SideDictionary.Add(p.devSide.ListenEndPoint.Port, p.devSide);
                 SideDictionary.Add(p.prgSide.ListenEndPoint.Port, p.prgSide);
             }
-            // Created disarmed (-1, -1); OnStart arms it.
-            watchdogTimer = new System.Threading.Timer(Server.watchdogProc, this, -1, -1);
+            // Created disarmed; OnStart arms it.
+            watchdogTimer = new System.Threading.Timer(Server.watchdogProc, this, Timeout.Infinite, Timeout.Infinite);
         }
         #endregion 
 
@@ -131,21 +130,21 @@ namespace QuaraTix
             // First tick after 3000 ms, then every 3000 ms; state is already Running so the first
             // tick is not skipped.
             watchdogTimer.Change(3000, 3000);
-            Log(LogLevel.Info, null, String.Format("-------------------------------------------"));
-            Log(LogLevel.Info, null, String.Format("server started"));
+            Log(LogLevel.Info, null, "-------------------------------------------");
+            Log(LogLevel.Info, null, "server started");
         }
 
         protected override void OnStop()
         {
             // Disarmed first so no new tick restarts sides while they stop; a tick already running
             // can still finish.
-            watchdogTimer.Change(-1, -1);
+            watchdogTimer.Change(Timeout.Infinite, Timeout.Infinite);
             foreach (Pipe p in Pipes)
             {
                 p.Stop();
             }
             state = ServerState.Stopped;
-            Log(LogLevel.Info, null, string.Format("server stopped"));
+            Log(LogLevel.Info, null, "server stopped");
         }
 
         public void TestStart()
@@ -207,7 +206,7 @@ namespace QuaraTix
         {
             Pipes.Add(p);
 
-            XmlElement x = (xmlConfig["Config"])["Pipes"];
+            XmlElement x = xmlConfig["Config"]["Pipes"];
             XmlElement el = xmlConfig.CreateElement("Pipe");
             el.Attributes.Append(xmlConfig.CreateAttribute("name")).Value = p.Name;
             el.Attributes.Append(xmlConfig.CreateAttribute("adsPort")).Value = p.DevPort.ToString();
@@ -225,7 +224,7 @@ namespace QuaraTix
             Pipe p = Pipes[index];
             Pipes[index] = newPipe;
             
-            XmlElement x = (xmlConfig["Config"])["Pipes"];
+            XmlElement x = xmlConfig["Config"]["Pipes"];
             foreach (XmlNode node in x.ChildNodes)
             {
                 if (node.Attributes["name"].Value == p.Name)
@@ -245,7 +244,7 @@ namespace QuaraTix
             // is removed.
             Pipes.Remove(p);
 
-            XmlElement x = (xmlConfig["Config"])["Pipes"];
+            XmlElement x = xmlConfig["Config"]["Pipes"];
             foreach (XmlNode node in x.ChildNodes)
             {
                 if (node.Attributes["name"].Value == p.Name)
