@@ -42,16 +42,16 @@ namespace QuaraTix
         /// </summary>
         private static void watchdogProc(Object state)
         {
-            Server NwObj = (Server)state;
+            Server server = (Server)state;
 
-            if (NwObj.State != ServerState.Running)
+            if (server.State != ServerState.Running)
                 return;
 
             /*
              * Выполняем вспомогательные вызовы, 
              * восстановление отвалившихся сокетов    
             */
-            foreach (Pipe p in NwObj.Pipes) {
+            foreach (Pipe p in server.Pipes) {
                 try
                 {
                     if (p.devSide.State == SideState.Error)
@@ -206,12 +206,12 @@ namespace QuaraTix
         {
             Pipes.Add(p);
 
-            XmlElement x = xmlConfig["Config"]["Pipes"];
+            XmlElement pipesElement = xmlConfig["Config"]["Pipes"];
             XmlElement el = xmlConfig.CreateElement("Pipe");
             el.Attributes.Append(xmlConfig.CreateAttribute("name")).Value = p.Name;
             el.Attributes.Append(xmlConfig.CreateAttribute("adsPort")).Value = p.DevPort.ToString();
             el.Attributes.Append(xmlConfig.CreateAttribute("prgPort")).Value = p.PrgPort.ToString();
-            x.AppendChild(el);
+            pipesElement.AppendChild(el);
             xmlConfig.Save(configFileName);
         }
 
@@ -224,8 +224,8 @@ namespace QuaraTix
             Pipe p = Pipes[index];
             Pipes[index] = newPipe;
             
-            XmlElement x = xmlConfig["Config"]["Pipes"];
-            foreach (XmlNode node in x.ChildNodes)
+            XmlElement pipesElement = xmlConfig["Config"]["Pipes"];
+            foreach (XmlNode node in pipesElement.ChildNodes)
             {
                 if (node.Attributes["name"].Value == p.Name)
                 {
@@ -244,12 +244,12 @@ namespace QuaraTix
             // is removed.
             Pipes.Remove(p);
 
-            XmlElement x = xmlConfig["Config"]["Pipes"];
-            foreach (XmlNode node in x.ChildNodes)
+            XmlElement pipesElement = xmlConfig["Config"]["Pipes"];
+            foreach (XmlNode node in pipesElement.ChildNodes)
             {
                 if (node.Attributes["name"].Value == p.Name)
                 {
-                    x.RemoveChild(node);
+                    pipesElement.RemoveChild(node);
                     break;
                 }
             }
